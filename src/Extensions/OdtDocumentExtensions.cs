@@ -4,7 +4,6 @@
 using AODL.Document.TextDocuments;
 using AODL.Document.Content.Text;
 using AODL.Document.Content.Tables;
-using AODL.Document.Content.Fields;
 using AODL.Document.Styles;
 
 namespace QuaraNo.Common.Aodl.Extensions
