@@ -87,6 +87,7 @@ namespace QuaraNo.Common.aodl
             var p0 = CreateParagraph(rendererContext, document);
             AddText(rendererContext,  p0, "Please override the renderDocumentContext", TextStyling.None);
             p0.TextContent.Add(new LineBreak(document));
+            document.Content.Add(p0);
         }
 
 
@@ -308,7 +309,7 @@ namespace QuaraNo.Common.aodl
                 if (styling != null && styling.Value.HasFlag(TextStyling.Highlight)) stuff.TextProperties.BackgroundColor = "#ffff00";
                 if (styling != null && styling.Value.HasFlag(TextStyling.Code)) stuff.TextProperties.BackgroundColor = "#f0f0f0";
                 if (styling != null && styling.Value.HasFlag(TextStyling.Superscript)) stuff.TextProperties.Position = "super";
-                else if (styling != null && styling.Value.HasFlag(TextStyling.Subscript)) stuff.TextProperties.Position = "subscript";
+                else if (styling != null && styling.Value.HasFlag(TextStyling.Subscript)) stuff.TextProperties.Position = "sub";
                 
                 if (!string.IsNullOrEmpty(color))
                 {
@@ -370,7 +371,7 @@ namespace QuaraNo.Common.aodl
             {
                 var lines0 = 0;
                 var emptyLines = 0;
-                foreach (StringSlice line in markdownParagraph.Lines)
+                foreach (StringLine line in markdownParagraph.Lines)
                 {
                     var lineContent = line.ToString();
 
@@ -415,6 +416,12 @@ namespace QuaraNo.Common.aodl
                 if(child == null) break;
                 if (child is HtmlInline htmlInline)
                 {
+                    if (htmlInline.Tag.StartsWith("</") && htmlStack?.Count > 0)
+                    {
+                        htmlStack.Pop();
+                        break;
+                    }
+
                     RenderInlineHtml(
                         depth, 
                         odtDocument, 
@@ -803,7 +810,7 @@ namespace QuaraNo.Common.aodl
         {
             using (var odtDocument = CreateDocument())
             {
-                var renderContent = ParseMarkdownToElements(odtDocument, null, markdownText, null, null, null);
+                var renderContent = ParseMarkdownToElements(odtDocument, new DefaultRendererContext(), markdownText, null, null, null);
                 return renderContent?.Select(c => c.ToString()).Combine() ?? string.Empty;
             }
         }
