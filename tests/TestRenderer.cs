@@ -5,16 +5,9 @@ using QuaraNo.Common.aodl;
 
 namespace QuaraNo.Common.Tests;
 
-/// <summary>A renderer over the shipped template, as a calling program writes one; Build stands for RenderDocumentContent.</summary>
+/// <summary>A renderer over the shipped template, as a calling program writes one.</summary>
 public class TestRenderer() : OdtRendererBase(Path.Combine(AppContext.BaseDirectory, "template.odt"))
 {
-    public Action<TestRenderer, IOdtRendererContext, TextDocument> Build { get; set; }
-
-    public override void RenderDocumentContent(IOdtRendererContext rendererContext, TextDocument document)
-    {
-        if (Build == null) base.RenderDocumentContent(rendererContext, document);
-        else Build(this, rendererContext, document);
-    }
 
     /// <summary>A part of a saved .odt, and a namespace manager for XPath on it.</summary>
     public static (XmlDocument Xml, XmlNamespaceManager Ns) Part(FileInfo odt, string name = "content.xml")
