@@ -913,12 +913,12 @@ namespace QuaraNo.Common.aodl
             switch (Type.GetTypeCode(value.GetType().NormalizeFieldType()))
             {
                 case TypeCode.DateTime:
-                    fieldElement.SetAttribute("meta:value-type", "date");
+                    fieldElement.SetAttribute("value-type", fieldElement.NamespaceURI, "date");
                 fieldElement.InnerText = $"{value:yyyy-MM-dd}";
                     break;
                 case TypeCode.String:
                 {
-                    fieldElement.SetAttribute("meta:value-type", "string");
+                    fieldElement.SetAttribute("value-type", fieldElement.NamespaceURI, "string");
                     fieldElement.InnerText = value as string;
                     break;
                 }
