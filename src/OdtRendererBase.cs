@@ -367,7 +367,7 @@ namespace QuaraNo.Common.aodl
                     null, 
                     null);
             }
-            else if (markdownParagraph.Line > 0 && markdownParagraph.Lines.Count > 0)
+            else if (markdownParagraph.Line >= 0 && markdownParagraph.Lines.Count > 0)
             {
                 var lines0 = 0;
                 var emptyLines = 0;

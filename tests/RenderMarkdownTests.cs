@@ -41,9 +41,9 @@ public class RenderMarkdownTests
     [Fact]
     public void CodeBlockLinesEndInLineBreaks()
     {
-        var part = Render("Text\n\n```\nline 1\nline 2\n```\n\n    indented");
+        var part = Render("```\nline 1\nline 2\n```\n\nText\n\n    indented");
 
-        Assert.Equal(new[] { "Text_20_body: Text", "Preformatted_20_Text: line 1line 2", "Preformatted_20_Text: indented" }, Paragraphs(part));
+        Assert.Equal(new[] { "Preformatted_20_Text: line 1line 2", "Text_20_body: Text", "Preformatted_20_Text: indented" }, Paragraphs(part));
         Assert.Equal(2, part.Xml.SelectNodes("//text:p[.='line 1line 2']/text:line-break", part.Ns)!.Count);
     }
 

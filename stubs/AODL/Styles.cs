@@ -47,7 +47,6 @@ namespace AODL.Document.Styles
             Node.ReplaceChild(Node.OwnerDocument.ImportNode(properties.Node, true), current.Node);
         }
 
-        public override string ToString() => Node.OuterXml;
     }
 
     /// <summary>The automatic styles of content.xml: an added style's node is appended there.</summary>
