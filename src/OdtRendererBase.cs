@@ -747,7 +747,7 @@ namespace QuaraNo.Common.aodl
                 }
                 case ListBlock listBlock:
                 {
-                    var odtList = new List(odtDocument, string.Empty, ListStyles.Number, rendererContext.ParagraphDefaultText);
+                    var odtList = new List(odtDocument, string.Empty, listBlock.IsOrdered ? ListStyles.Number : ListStyles.Bullet, rendererContext.ParagraphDefaultText);
                     
                     foreach (Block subChild in listBlock)
                     {
@@ -899,9 +899,10 @@ namespace QuaraNo.Common.aodl
             }
             if(fieldElement == null)
             {
-                var lastNode = userDefinedNodes[^1];
+                var lastNode = userDefinedNodes.Count > 0 ? userDefinedNodes[^1] : null;
                 fieldElement = (new QuaraNo.Common.Aodl.Aodl.MetaFieldText(odtDocument, field).Node as XmlElement);
-                lastNode.ParentNode.InsertAfter(fieldElement, lastNode);
+                if (lastNode != null) lastNode.ParentNode.InsertAfter(fieldElement, lastNode);
+                else odtDocument.DocumentMetadata.Meta.SelectSingleNode("//office:meta", odtDocument.NamespaceManager).AppendChild(fieldElement);
             }
 
             if (value == null)

@@ -34,7 +34,7 @@ namespace QuaraNo.Common.aodl
         {
             if (xmlDoc == null)
             {
-                throw new ArgumentNullException(
+                throw new ArgumentNullException(nameof(xmlDoc),
                  string.Format("There is no XmlDocument loaded"));
             }
             // The URI comes from AODL's fixed prefix table, not from declarations already present
@@ -94,7 +94,7 @@ namespace QuaraNo.Common.aodl
         {
             if (xmlDoc == null)
             {
-                throw new NullReferenceException("There is no XmlDocument loaded. Couldn't create Attribue " + name + " with Prefix " + prefix + ". " + xmlDoc.GetType().ToString());
+                throw new NullReferenceException("There is no XmlDocument loaded. Couldn't create Attribue " + name + " with Prefix " + prefix + ". " + typeof(XmlDocument).ToString());
             }
             // Uses the same prefix resolution as CreateNode, so an attribute and the element it is
             // appended to agree on URIs for the same prefix.

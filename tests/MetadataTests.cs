@@ -33,6 +33,26 @@ public class MetadataTests
             meta.SelectNodes("//meta:user-defined", ns)!.Cast<XmlElement>().Select(e => e.GetAttributeNode("value-type", ns.LookupNamespace("meta")!)?.Value));
     }
 
+    private class NoFieldsReport : TestRenderer
+    {
+        public override void RenderDocumentContent(IOdtRendererContext context, TextDocument document)
+        {
+            foreach (XmlNode field in document.DocumentMetadata.Meta.SelectNodes("//meta:user-defined", document.NamespaceManager)!)
+            {
+                field.ParentNode!.RemoveChild(field);
+            }
+            SetMetaField(document, "Author", "Ann");
+        }
+    }
+
+    [Fact]
+    public void FieldIsAddedToATemplateWithoutFields()
+    {
+        var odt = new NoFieldsReport().RenderDocument(new DefaultRendererContext());
+
+        Assert.Equal(new[] { "Author=Ann" }, OdtRendererBase.GetMetaFields(odt).Select(f => $"{f.Id}={f.Label}"));
+    }
+
     [Fact]
     public void MissingFileThrows()
     {

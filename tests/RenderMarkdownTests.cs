@@ -48,7 +48,7 @@ public class RenderMarkdownTests
     }
 
     [Fact]
-    public void ListsAreNumberedAndNestInTheirItem()
+    public void OrderedListsAreNumberedBulletListsBulletedAndNestInTheirItem()
     {
         var part = Render("1. one\n2. two\n   - inner\n");
 
@@ -57,6 +57,8 @@ public class RenderMarkdownTests
         Assert.Equal("inner", list.SelectSingleNode("text:list-item[2]/text:list/text:list-item/text:p", part.Ns)!.InnerText);
         var style = part.Xml.SelectSingleNode($"//text:list-style[@style:name='{list.GetAttribute("text:style-name")}']/text:list-level-style-number[@text:level='1']", part.Ns);
         Assert.Equal("1", ((XmlElement)style!).GetAttribute("style:num-format"));
+        var inner = (XmlElement)list.SelectSingleNode("text:list-item[2]/text:list", part.Ns)!;
+        Assert.NotNull(part.Xml.SelectSingleNode($"//text:list-style[@style:name='{inner.GetAttribute("text:style-name")}']/text:list-level-style-bullet[@text:level='1']", part.Ns));
     }
 
     [Fact]

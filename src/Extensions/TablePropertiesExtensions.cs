@@ -82,15 +82,13 @@ namespace QuaraNo.Common.Aodl.Extensions
                 // a Cell.
                 CreateAttribute((IContent)cell, "number-columns-spanned", span.ToString(), "table");
             }
-            // This lookup goes through cell.Style.Document, while the earlier one used
-            // cell.Document, so the cell must have a Style assigned.
-            n.SelectSingleNode("@table:number-columns-spanned", cell.Style.Document.NamespaceManager).InnerText = span.ToString();
+            n.SelectSingleNode("@table:number-columns-spanned", cell.Document.NamespaceManager).InnerText = span.ToString();
             return cell;
         }
 
         private static string GetAttributeValue(this IContent content, string key)
         {
-            XmlNode node = content.Node.SelectSingleNode(key, content.Style.Document.NamespaceManager);
+            XmlNode node = content.Node.SelectSingleNode(key, content.Document.NamespaceManager);
             if (node != null)
             {
                 return node.InnerText;
@@ -101,7 +99,7 @@ namespace QuaraNo.Common.Aodl.Extensions
 
         private static void SetAttributeValue(this IContent content, string ns, string key, string value)
         {
-            if (content.Node.SelectSingleNode("@" + ns + ":" + key, content.Style.Document.NamespaceManager) == null)
+            if (content.Node.SelectSingleNode("@" + ns + ":" + key, content.Document.NamespaceManager) == null)
             {
                 CreateAttribute(content, key, value, ns);
             }

@@ -90,10 +90,11 @@ namespace AODL.Document.Content.Text
 
     public enum ListStyles
     {
+        Bullet,
         Number,
     }
 
-    /// <summary>A text:list with its own numbering list style, levels 1 to 10.</summary>
+    /// <summary>A text:list with its own bullet or numbering list style, levels 1 to 10.</summary>
     public class List : ContentBase
     {
         public List(IDocument document, string name, ListStyles listStyle, string paragraphStyleName) : base(document, "text:list")
@@ -103,10 +104,18 @@ namespace AODL.Document.Content.Text
             var style = new StyleBase(document, document.CreateNode("list-style", "text")) { StyleName = $"{name}L{styles.Count}" };
             for (var level = 1; level <= 10; level++)
             {
-                var levelStyle = style.Node.AppendChild(document.CreateNode("list-level-style-number", "text"));
+                var bullet = listStyle == ListStyles.Bullet;
+                var levelStyle = style.Node.AppendChild(document.CreateNode(bullet ? "list-level-style-bullet" : "list-level-style-number", "text"));
                 TextDocumentHelper.SetAttribute(levelStyle, "text:level", $"{level}");
-                TextDocumentHelper.SetAttribute(levelStyle, "style:num-suffix", ".");
-                TextDocumentHelper.SetAttribute(levelStyle, "style:num-format", "1");
+                if (bullet)
+                {
+                    TextDocumentHelper.SetAttribute(levelStyle, "text:bullet-char", "•");
+                }
+                else
+                {
+                    TextDocumentHelper.SetAttribute(levelStyle, "style:num-suffix", ".");
+                    TextDocumentHelper.SetAttribute(levelStyle, "style:num-format", "1");
+                }
                 var properties = levelStyle.AppendChild(document.CreateNode("list-level-properties", "style"));
                 TextDocumentHelper.SetAttribute(properties, "text:space-before", $"{(level - 1) * 0.6:0.0}cm");
                 TextDocumentHelper.SetAttribute(properties, "text:min-label-width", "0.6cm");
