@@ -43,9 +43,7 @@ public class DefaultRendererContext: IOdtRendererContext
     
     public TextStyle TextStyle(TextDocument document, ref TextStyling? styling)
     {
-        TextStyle textStyle = null;
-
-        return textStyle;
+        return null;
     }
 
     /// <summary>

@@ -84,10 +84,10 @@ namespace QuaraNo.Common.aodl
 
         public virtual void RenderDocumentContent(IOdtRendererContext rendererContext, TextDocument document)
         {
-            var p0 = CreateParagraph(rendererContext, document);
-            AddText(rendererContext,  p0, "Please override the renderDocumentContext", TextStyling.None);
-            p0.TextContent.Add(new LineBreak(document));
-            document.Content.Add(p0);
+            var paragraph = CreateParagraph(rendererContext, document);
+            AddText(rendererContext,  paragraph, "Please override the renderDocumentContext", TextStyling.None);
+            paragraph.TextContent.Add(new LineBreak(document));
+            document.Content.Add(paragraph);
         }
 
 
@@ -111,14 +111,12 @@ namespace QuaraNo.Common.aodl
         {
             for (var i = 0; i < width.Length; i++)
             {
-                var columnIdx = i;
-                var col1 = new Column(table, $"COL_{columnIdx}_{rendererContext.ElementCount++}");
-                var style = col1.Style as ColumnStyle;
+                var column = new Column(table, $"COL_{i}_{rendererContext.ElementCount++}");
+                var style = column.Style as ColumnStyle;
                 var columnProperties = style.ColumnProperties;
-                columnProperties.Width = $"{width[columnIdx]}cm";
-                var properties = style.ColumnProperties;
-                properties.RelativeWidth = $"{widthRelative[columnIdx]}*";
-                table.ColumnCollection.Add(col1);
+                columnProperties.Width = $"{width[i]}cm";
+                columnProperties.RelativeWidth = $"{widthRelative[i]}*";
+                table.ColumnCollection.Add(column);
             }
         }
 
@@ -176,24 +174,24 @@ namespace QuaraNo.Common.aodl
         protected virtual Cell CreateCellWithText(IOdtRendererContext rendererContext, TextDocument document, Paragraph paragraph,
             BorderStyle? border)
         {
-            var tableStyleName = $"CS_{rendererContext.ElementCount++}";
-            var cell1 = new Cell(document, tableStyleName);
-            cell1.CellStyle.CellProperties.Padding = "0.1cm";
+            var cellStyleName = $"CS_{rendererContext.ElementCount++}";
+            var cell = new Cell(document, cellStyleName);
+            cell.CellStyle.CellProperties.Padding = "0.1cm";
             if (border != null)
             {
                 switch (border)
                 {
                     case BorderStyle.Single:
-                        cell1.CellStyle.CellProperties.BorderTop = "0.5pt solid #000000";
+                        cell.CellStyle.CellProperties.BorderTop = "0.5pt solid #000000";
                         break;
                     case BorderStyle.Double:
-                        cell1.CellStyle.CellProperties.BorderTop = "0.75pt double #000000";
+                        cell.CellStyle.CellProperties.BorderTop = "0.75pt double #000000";
                         break;
                 }
             }
             
-            cell1.Content.Add(paragraph);
-            return cell1;
+            cell.Content.Add(paragraph);
+            return cell;
         }
 
         protected virtual IStyle FindStyle(TextDocument odtDocument, string styleName)
@@ -249,8 +247,7 @@ namespace QuaraNo.Common.aodl
         {
             for (var i = 0; i < count; i++)
             {
-                var p0 = CreateParagraph(odtDocument);
-                odtDocument.Content.Add(p0);
+                odtDocument.Content.Add(CreateParagraph(odtDocument));
             }
         }
 
@@ -294,44 +291,39 @@ namespace QuaraNo.Common.aodl
             var style = renderContext?.TextStyle(odtDocument, ref styling);
             if ((styling != null && styling != TextStyling.None) || !string.IsNullOrEmpty(color))
             {
-                var stuff = style == null
+                var newStyle = style == null
                     ? new TextStyle(odtDocument, $"st{renderContext.ElementCount++}")
                     : new TextStyle(odtDocument, $"{style.StyleName}_{renderContext.ElementCount++}") { TextProperties = CloneTextProperties(style.TextProperties) };
 
                 if (styling != null && styling.Value.HasFlag(TextStyling.LineThough))
                 {
-                    stuff.TextProperties.TextLineThrough = "solid";
+                    newStyle.TextProperties.TextLineThrough = "solid";
                 }
                 
-                if (styling != null && styling.Value.HasFlag(TextStyling.Bold)) stuff.TextProperties.Bold = "bold";
-                if (styling != null && styling.Value.HasFlag(TextStyling.Underline)) stuff.TextProperties.Underline = "solid";
-                if (styling != null && styling.Value.HasFlag(TextStyling.Italic)) stuff.TextProperties.Italic = "italic";
-                if (styling != null && styling.Value.HasFlag(TextStyling.Highlight)) stuff.TextProperties.BackgroundColor = "#ffff00";
-                if (styling != null && styling.Value.HasFlag(TextStyling.Code)) stuff.TextProperties.BackgroundColor = "#f0f0f0";
-                if (styling != null && styling.Value.HasFlag(TextStyling.Superscript)) stuff.TextProperties.Position = "super";
-                else if (styling != null && styling.Value.HasFlag(TextStyling.Subscript)) stuff.TextProperties.Position = "sub";
+                if (styling != null && styling.Value.HasFlag(TextStyling.Bold)) newStyle.TextProperties.Bold = "bold";
+                if (styling != null && styling.Value.HasFlag(TextStyling.Underline)) newStyle.TextProperties.Underline = "solid";
+                if (styling != null && styling.Value.HasFlag(TextStyling.Italic)) newStyle.TextProperties.Italic = "italic";
+                if (styling != null && styling.Value.HasFlag(TextStyling.Highlight)) newStyle.TextProperties.BackgroundColor = "#ffff00";
+                if (styling != null && styling.Value.HasFlag(TextStyling.Code)) newStyle.TextProperties.BackgroundColor = "#f0f0f0";
+                if (styling != null && styling.Value.HasFlag(TextStyling.Superscript)) newStyle.TextProperties.Position = "super";
+                else if (styling != null && styling.Value.HasFlag(TextStyling.Subscript)) newStyle.TextProperties.Position = "sub";
                 
                 if (!string.IsNullOrEmpty(color))
                 {
-                    stuff.TextProperties.FontColor = color;
+                    newStyle.TextProperties.FontColor = color;
                 }
 
-                if (stuff != null)
-                {
-                    odtDocument.Styles.Add(stuff);
-                }
+                odtDocument.Styles.Add(newStyle);
 
-                style = stuff;
+                style = newStyle;
             }
 
             if (style != null)
             {
-                var stled = new FormatedText(odtDocument, $"FT{renderContext.ElementCount++}", text)
+                return new FormatedText(odtDocument, $"FT{renderContext.ElementCount++}", text)
                 {
                     Style = style
                 };
-
-                return stled;
             }
 
             return new SimpleText(odtDocument, text);
@@ -369,7 +361,7 @@ namespace QuaraNo.Common.aodl
             }
             else if (markdownParagraph.Line >= 0 && markdownParagraph.Lines.Count > 0)
             {
-                var lines0 = 0;
+                var writtenLines = 0;
                 var emptyLines = 0;
                 foreach (StringLine line in markdownParagraph.Lines)
                 {
@@ -381,7 +373,7 @@ namespace QuaraNo.Common.aodl
                         continue;
                     }
 
-                    if (lines0 > 0)
+                    if (writtenLines > 0)
                     {
                         while(emptyLines-- > 0)
                         {
@@ -389,10 +381,10 @@ namespace QuaraNo.Common.aodl
                         }
                     }
 
-                    AddText(rendererContext, odtParagraph, lineContent.ToString(), TextStyling.None);
+                    AddText(rendererContext, odtParagraph, lineContent, TextStyling.None);
                     odtParagraph.TextContent.Add(new LineBreak(odtDocument));
                     emptyLines = 0;
-                    lines0++;
+                    writtenLines++;
                 }
             }
 
@@ -556,9 +548,9 @@ namespace QuaraNo.Common.aodl
                         }
                         
 
-                        foreach (Inline child2 in emphasisInline)
+                        foreach (Inline emphasisChild in emphasisInline)
                         {
-                            AthenaAddInline(depth+1, odtDocument, renderContext, odtParagraph, child2, (styling ?? TextStyling.None) | newStyling, color);
+                            AthenaAddInline(depth+1, odtDocument, renderContext, odtParagraph, emphasisChild, (styling ?? TextStyling.None) | newStyling, color);
                         }
                         break;
                 case LiteralInline literalInline:
@@ -652,15 +644,15 @@ namespace QuaraNo.Common.aodl
                     return;
                 }
 
-                var m0 = new Regex(@"([0-9]+);([0-9]+)").Match(identifyOutput);
-                if (!m0.Success)
+                var sizeMatch = new Regex(@"([0-9]+);([0-9]+)").Match(identifyOutput);
+                if (!sizeMatch.Success)
                 {
                     odtParagraph.Content.Add(new SimpleText(odtDocument, "UNKNOWN IMAGE FILETYPE"));
                     return;
                 }
 
-                float? imageWidth = QuaraNo.Common.Convert.ConvertValue.To<float?>(m0.Groups[1].Value);
-                float? imageHeight = QuaraNo.Common.Convert.ConvertValue.To<float?>(m0.Groups[2].Value);
+                float? imageWidth = QuaraNo.Common.Convert.ConvertValue.To<float?>(sizeMatch.Groups[1].Value);
+                float? imageHeight = QuaraNo.Common.Convert.ConvertValue.To<float?>(sizeMatch.Groups[2].Value);
                 aspect = (imageWidth == null || imageHeight == null) ? null : imageWidth / imageHeight;
             }
 
@@ -694,7 +686,7 @@ namespace QuaraNo.Common.aodl
                 }
             }
             
-            aspect ??= ((float)graphic.WidthInPixel / (float)graphic.HeightInPixel);
+            aspect ??= (float)graphic.WidthInPixel / graphic.HeightInPixel;
             width = fullWidth ? width : 10f;
 
             var height = width / aspect;
@@ -781,9 +773,9 @@ namespace QuaraNo.Common.aodl
 
         protected virtual Paragraph MissingBlockParagraph(TextDocument odtDocument, IOdtRendererContext renderContext, object block)
         {
-            var p1 = CreateParagraph(renderContext, odtDocument);
-            p1.Content.Add(new SimpleText(odtDocument, $"UNHANDLED BLOCK {block.GetType()}"));
-            return p1;
+            var paragraph = CreateParagraph(renderContext, odtDocument);
+            paragraph.Content.Add(new SimpleText(odtDocument, $"UNHANDLED BLOCK {block.GetType()}"));
+            return paragraph;
         }
 
         public virtual FileInfo RenderMarkdown(IOdtRendererContext rendererContext, string markdownText)
@@ -794,9 +786,9 @@ namespace QuaraNo.Common.aodl
                 var renderContent = ParseMarkdownToElements(odtDocument, rendererContext, markdownText, null, null, null);
                 if (renderContent != null)
                 {
-                    foreach (var x in renderContent)
+                    foreach (var content in renderContent)
                     {
-                        odtDocument.Content.Add(x);
+                        odtDocument.Content.Add(content);
                     }
                 }
                 odtDocument.SaveTo(filename.FullName);
@@ -847,14 +839,14 @@ namespace QuaraNo.Common.aodl
                 .UseAdvancedExtensions();
             if (!excludeParsers.IsEmpty())
             {
-                foreach(var renderer in excludeParsers)
+                foreach(var parserType in excludeParsers)
                 {
-                    var ignoreBlockParsers = pipelineBuilder.BlockParsers.Where(bp => bp.GetType() == renderer).ToList();
+                    var ignoreBlockParsers = pipelineBuilder.BlockParsers.Where(bp => bp.GetType() == parserType).ToList();
                     if(ignoreBlockParsers != null) 
                     {
-                        foreach(var ignoreRenderer in ignoreBlockParsers)
+                        foreach(var ignoreParser in ignoreBlockParsers)
                         {
-                            pipelineBuilder.BlockParsers.Remove(ignoreRenderer);
+                            pipelineBuilder.BlockParsers.Remove(ignoreParser);
                         }
 
                     }
@@ -880,9 +872,9 @@ namespace QuaraNo.Common.aodl
         
         public virtual void SetMetaField(TextDocument odtDocument, Dictionary<string, object> metadata)
         {
-            foreach (var kr in metadata)
+            foreach (var entry in metadata)
             {
-                SetMetaField(odtDocument, kr.Key, kr.Value);
+                SetMetaField(odtDocument, entry.Key, entry.Value);
             }            
         }
         
@@ -900,7 +892,7 @@ namespace QuaraNo.Common.aodl
             if(fieldElement == null)
             {
                 var lastNode = userDefinedNodes.Count > 0 ? userDefinedNodes[^1] : null;
-                fieldElement = (new QuaraNo.Common.Aodl.Aodl.MetaFieldText(odtDocument, field).Node as XmlElement);
+                fieldElement = new QuaraNo.Common.Aodl.Aodl.MetaFieldText(odtDocument, field).Node as XmlElement;
                 if (lastNode != null) lastNode.ParentNode.InsertAfter(fieldElement, lastNode);
                 else odtDocument.DocumentMetadata.Meta.SelectSingleNode("//office:meta", odtDocument.NamespaceManager).AppendChild(fieldElement);
             }
@@ -923,7 +915,7 @@ namespace QuaraNo.Common.aodl
                     fieldElement.InnerText = value as string;
                     break;
                 }
-            };
+            }
         }
 
         public static List<KeyValueModel<string>> GetMetaFields(FileInfo odtFile)
@@ -944,7 +936,6 @@ namespace QuaraNo.Common.aodl
                 }
                 foreach (XmlElement userDefinedElement in userDefinedNodes)
                 {
-                    var valueType = userDefinedElement.Attributes["value-type"]?.InnerText;
                     res.Add(new KeyValueModel<string>()
                     {
                         Id = userDefinedElement.Attributes["meta:name"].InnerText,

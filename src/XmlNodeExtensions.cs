@@ -35,7 +35,7 @@ namespace QuaraNo.Common.aodl
             if (xmlDoc == null)
             {
                 throw new ArgumentNullException(nameof(xmlDoc),
-                 string.Format("There is no XmlDocument loaded"));
+                 "There is no XmlDocument loaded");
             }
             // The URI comes from AODL's fixed prefix table, not from declarations already present
             // in this document.
@@ -59,7 +59,7 @@ namespace QuaraNo.Common.aodl
             // compared with the requested prefix and then resolved.
             foreach (string item in nsmgr)
             {
-                if (prefix == item.ToString())
+                if (prefix == item)
                 {
                     return nsmgr.LookupNamespace(item);
                 }

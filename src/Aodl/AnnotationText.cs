@@ -16,9 +16,9 @@ namespace QuaraNo.Common.Aodl.Aodl
         {
             Document = document;
             Node = document.CreateNode("annotation", "office");
-            XmlAttribute attrtOffset = document.CreateAttribute("resolved", "loext");
-            attrtOffset.Value = "false";
-            Node.Attributes.Append(attrtOffset);
+            XmlAttribute attrResolved = document.CreateAttribute("resolved", "loext");
+            attrResolved.Value = "false";
+            Node.Attributes.Append(attrResolved);
 
             XmlNode nodeAuthor = document.CreateNode("creator", "dc");
             nodeAuthor.InnerText = "Unknown Author";

@@ -30,15 +30,15 @@ namespace QuaraNo.Common.Aodl.Aodl
             // Uses the XmlDocument extension CreateNode, so the "meta" prefix resolves through
             // AODL's namespace table.
             XmlDocument meta = Document.DocumentMetadata.Meta;
-            XmlNode n = meta.CreateNode("user-defined", "meta");
+            XmlNode element = meta.CreateNode("user-defined", "meta");
             // This is the framework overload that takes a name and a namespace URI. It creates
             // "name" in the meta namespace with no prefix of its own, and the URI is read from the
             // new element.
-            XmlAttribute a = meta.CreateAttribute("name", n.GetNamespaceOfPrefix("meta"));
-            a.Value = fieldName;
-            n.Attributes.Append(a);
+            XmlAttribute nameAttribute = meta.CreateAttribute("name", element.GetNamespaceOfPrefix("meta"));
+            nameAttribute.Value = fieldName;
+            element.Attributes.Append(nameAttribute);
             // The element is not appended to the metadata tree here; the caller inserts it.
-            Node = n;
+            Node = element;
         }
 
         #region IContent Members

@@ -75,14 +75,12 @@ namespace QuaraNo.Common.Aodl.Extensions
         /// </summary>
         public static Cell SetColumnSpan(this Cell cell, int span)
         {
-            XmlNode n = cell.Node;
-            if (n.SelectSingleNode("@table:number-columns-spanned", cell.Document.NamespaceManager) == null)
+            XmlNode node = cell.Node;
+            if (node.SelectSingleNode("@table:number-columns-spanned", cell.Document.NamespaceManager) == null)
             {
-                // The cast picks the IContent overload of CreateAttribute, since no overload takes
-                // a Cell.
-                CreateAttribute((IContent)cell, "number-columns-spanned", span.ToString(), "table");
+                CreateAttribute(cell, "number-columns-spanned", span.ToString(), "table");
             }
-            n.SelectSingleNode("@table:number-columns-spanned", cell.Document.NamespaceManager).InnerText = span.ToString();
+            node.SelectSingleNode("@table:number-columns-spanned", cell.Document.NamespaceManager).InnerText = span.ToString();
             return cell;
         }
 
