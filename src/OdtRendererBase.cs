@@ -367,7 +367,7 @@ namespace QuaraNo.Common.aodl
                 {
                     var lineContent = line.ToString();
 
-                    if (String.IsNullOrEmpty(lineContent.Slim()))
+                    if (String.IsNullOrEmpty(lineContent.Trim()))
                     {
                         emptyLines++;
                         continue;

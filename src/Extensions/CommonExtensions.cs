@@ -20,11 +20,6 @@ public static class CommonExtensions
         return first;
     }
 
-    public static string Slim(this string value)
-    {
-        return value?.Trim();
-    }
-
     public static string Combine(this IEnumerable<string> values)
     {
         return string.Concat(values);
